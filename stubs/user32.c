@@ -10,7 +10,8 @@
  * and * before the handle marks the foreground window; blank lines and lines starting with # are
  * skipped. Each window's IME open status, conversion mode and keyboard layout live in this
  * process, as set through WM_IME_CONTROL and WM_INPUTLANGCHANGEREQUEST, and each change is
- * printed to stderr, e.g. "hwnd=0x10 ime open=1 conv=1025".
+ * printed to stderr, e.g. "hwnd=0x10 ime open=1 conv=1025". IMC_GETOPENSTATUS,
+ * IMC_GETCONVERSIONMODE and GetKeyboardLayout read that state back, as on Windows.
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -21,7 +22,9 @@
 #define IME_WINDOW_FLAG 0x40000000
 #define WM_INPUTLANGCHANGEREQUEST 0x50
 #define WM_IME_CONTROL 0x283
+#define IMC_GETCONVERSIONMODE 1
 #define IMC_SETCONVERSIONMODE 2
+#define IMC_GETOPENSTATUS 5
 #define IMC_SETOPENSTATUS 6
 #define GWL_EXSTYLE (-20)
 
@@ -206,7 +209,10 @@ intptr_t SendMessageW(intptr_t hwnd, uint32_t msg, uintptr_t wparam, intptr_t lp
     if (msg == WM_IME_CONTROL && (hwnd & IME_WINDOW_FLAG)) {
         intptr_t target = hwnd & ~(intptr_t)IME_WINDOW_FLAG;
         struct ime_state *s = find_window(target, &w) ? state_of(target) : NULL;
-        if (!s || (wparam != IMC_SETOPENSTATUS && wparam != IMC_SETCONVERSIONMODE)) return 0;
+        if (!s) return 0;
+        if (wparam == IMC_GETOPENSTATUS) return s->open;
+        if (wparam == IMC_GETCONVERSIONMODE) return s->conv;
+        if (wparam != IMC_SETOPENSTATUS && wparam != IMC_SETCONVERSIONMODE) return 0;
         if (wparam == IMC_SETOPENSTATUS) s->open = lparam != 0;
         else s->conv = lparam;
         fprintf(stderr, "hwnd=0x%lx ime open=%d conv=%ld\n", (long)target, s->open, (long)s->conv);
@@ -218,5 +224,14 @@ intptr_t SendMessageW(intptr_t hwnd, uint32_t msg, uintptr_t wparam, intptr_t lp
         s->layout = lparam;
         fprintf(stderr, "hwnd=0x%lx layout=%08lx\n", (long)hwnd, (long)(lparam & 0xFFFF));
     }
+    return 0;
+}
+
+/* The layout last requested for a window of that thread (the pid, as above). */
+intptr_t GetKeyboardLayout(uint32_t thread)
+{
+    struct window w;
+    for (int i = state_count - 1; i >= 0; i--)
+        if (find_window(states[i].handle, &w) && w.pid == thread) return states[i].layout;
     return 0;
 }
