@@ -327,7 +327,7 @@ public sealed class AppConfig
         // same form under a fresh numeric key.
         ini.SetItems("自定义操作", Actions.Select(a => $"{a.Group}={a.Trigger}={a.Mode + 1}={a.Note}"));
         // Groups go to sections numbered 1 to Count in list order, whatever section number they
-        // were read from.
+        // were read from; sections numbered above Count, up to 30, are removed.
         for (int i = 1; i <= Groups.Count; i++)
         {
             var sec = "自定义窗口组" + i;
@@ -335,6 +335,7 @@ public sealed class AppConfig
             ini.Set(sec, "规则", Groups[i - 1].Rules);
             ini.Set(sec, "输入法", (Groups[i - 1].Mode + 1).ToString());
         }
+        for (int i = Groups.Count + 1; i <= 30; i++) ini.Remove("自定义窗口组" + i);
         ini.Save(Path);
     }
 

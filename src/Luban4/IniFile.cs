@@ -1,8 +1,8 @@
 /*
  * Parses an INI file into sections of key/value pairs, both looked up case-insensitively, and
  * writes the whole file back with sections in first-seen order. AppConfig reads through Get,
- * GetInt, GetBool and GetItems, edits through Set, SetBool and SetItems, then calls Save. Comment
- * lines are lost on that round trip and replaced by a fixed header.
+ * GetInt, GetBool and GetItems, edits through Set, SetBool, SetItems and Remove, then calls Save.
+ * Comment lines are lost on that round trip and replaced by a fixed header.
  */
 using System.Text;
 
@@ -71,6 +71,11 @@ internal sealed class IniFile
     {
         if (!_sections.TryGetValue(section, out var s)) { s = _sections[section] = new(StringComparer.OrdinalIgnoreCase); _order.Add(section); }
         s[key] = value;
+    }
+
+    public void Remove(string section)
+    {
+        if (_sections.Remove(section)) _order.RemoveAll(n => n.Equals(section, StringComparison.OrdinalIgnoreCase));
     }
 
     public void SetBool(string section, string key, bool value) => Set(section, key, value ? "1" : "0");

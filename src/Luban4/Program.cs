@@ -35,14 +35,18 @@ internal static class Program
         if (!File.Exists(configPath)) AppConfig.CreateDefault(configPath);
 
         var config = new AppConfig(configPath);
-        // The elevated copy is started with the runas verb, and this process then exits whether or
-        // not the start succeeded; a declined prompt throws, and the exception is swallowed.
+        // The mutex is released first, and the elevated copy is started with the runas verb and the
+        // same arguments; this process then exits whether or not the start succeeded; a declined
+        // prompt throws, and the exception is swallowed.
         if (config.LaunchAdmin && !IsAdministrator())
         {
+            _mutex.ReleaseMutex();
+            _mutex.Dispose();
             try
             {
                 Process.Start(new ProcessStartInfo(Path.Combine(basePath, "鲁班4号.exe"))
                 {
+                    Arguments = string.Join(" ", args.Select(a => "\"" + a + "\"")),
                     UseShellExecute = true,
                     Verb = "runas",
                 });

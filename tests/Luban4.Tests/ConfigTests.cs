@@ -22,6 +22,8 @@ public class ConfigTests
         Assert.Equal(("组2", AppConfig.ModeEnglish), (group.Name, group.Mode));
         var action = Assert.Single(config.Actions);
         Assert.Equal((2, "^!q", 4, "备注"), (action.Group, action.Trigger, action.Mode, action.Note));
+        config.Save();
+        Assert.Single(new AppConfig(desktop.ConfigPath).Groups);
     }
 
     [Fact]
