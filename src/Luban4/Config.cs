@@ -216,16 +216,15 @@ public sealed class AppConfig
                 Actions.Add(new CustomAction { Group = int.TryParse(p[0], out var g) ? g : 0, Trigger = p[1].Trim(), Mode = Math.Clamp(int.TryParse(p[2], out var m) ? m - 1 : 0, 0, 4), Note = p.Length > 3 ? p[3].Trim() : "" });
         }
 
-        var raw = new IniFile(Path);
-        // Sections 自定义窗口组1 to 30 are probed from a second parse of the same file; any without 规则
-        // is skipped, so gaps close up: sections 1 and 3 become Groups[0] and Groups[1].
+        // Sections 自定义窗口组1 to 30 are probed; any without 规则 is skipped, so gaps close up:
+        // sections 1 and 3 become Groups[0] and Groups[1].
         for (int i = 1; i <= 30; i++)
         {
             var sec = "自定义窗口组" + i;
-            var rules = raw.Get(sec, "规则", "");
+            var rules = ini.Get(sec, "规则", "");
             if (rules.Length == 0) continue;
             // Group modes are 1-based in the file and clamped to the three input modes.
-            Groups.Add(new CustomGroup { Name = raw.Get(sec, "名称", "组" + i), Rules = rules, Mode = Math.Clamp(raw.GetInt(sec, "输入法", 1) - 1, 0, 2) });
+            Groups.Add(new CustomGroup { Name = ini.Get(sec, "名称", "组" + i), Rules = rules, Mode = Math.Clamp(ini.GetInt(sec, "输入法", 1) - 1, 0, 2) });
         }
     }
 
