@@ -168,7 +168,6 @@ internal sealed class ProcessScanPlugin : ILubanPlugin, ISettingsContributor, IT
     private string OwnerOf(string rule)
     {
         if (_config is null) return "";
-        var dummy = new WindowSnapshot { Title = "", Process = "", ClassName = "" };
         foreach (var (text, list) in new[]
                  {
                      ("中文", _config.ChineseWindows),
@@ -176,14 +175,14 @@ internal sealed class ProcessScanPlugin : ILubanPlugin, ISettingsContributor, IT
                      ("英文输入法", _config.EnglishWindows),
                  })
         {
-            if (MatchesRuleList(list, rule, dummy)) return text;
+            if (MatchesRuleList(list, rule)) return text;
         }
-        if (MatchesRuleList(_config.NoSwitchWindows, rule, dummy)) return "切换屏蔽";
+        if (MatchesRuleList(_config.NoSwitchWindows, rule)) return "切换屏蔽";
         return "未分类";
     }
 
     /// <summary>列表里是否已有等价目标（完全相同规则，或 exe: 忽略大小写相同）。</summary>
-    private static bool MatchesRuleList(IEnumerable<string> list, string rule, WindowSnapshot dummy)
+    private static bool MatchesRuleList(IEnumerable<string> list, string rule)
     {
         foreach (var existing in list)
         {
