@@ -143,7 +143,7 @@ public sealed class AppConfig
         AutoSwitch = ini.GetBool("基本设置", "自动切换", true);
         // The file stores modes 1-based: 1 gives ModeChinese and 3 gives ModeEnglish, while
         // out-of-range values such as 0 or 9 clamp to 0 or 2.
-        DefaultMode = Math.Clamp(ini.GetInt("基本设置", "默认输入法", 1) - 1, 0, 2);
+        DefaultMode = Math.Clamp(ini.GetInt("基本设置", "默认输入法", 1) - 1, ModeChinese, ModeEnglish);
         EnglishKeyboard = ini.GetBool("基本设置", "英文输入法用系统键盘", false);
         ImeToggleKey = Math.Clamp(ini.GetInt("基本设置", "备用切换键", 2), 0, 2);
         AutoStart = ini.GetBool("基本设置", "开机自启", false);
@@ -224,7 +224,7 @@ public sealed class AppConfig
             var rules = ini.Get(sec, "规则", "");
             if (rules.Length == 0) continue;
             // Group modes are 1-based in the file and clamped to the three input modes.
-            Groups.Add(new CustomGroup { Name = ini.Get(sec, "名称", "组" + i), Rules = rules, Mode = Math.Clamp(ini.GetInt(sec, "输入法", 1) - 1, 0, 2) });
+            Groups.Add(new CustomGroup { Name = ini.Get(sec, "名称", "组" + i), Rules = rules, Mode = Math.Clamp(ini.GetInt(sec, "输入法", 1) - 1, ModeChinese, ModeEnglish) });
         }
     }
 

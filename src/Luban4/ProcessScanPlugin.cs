@@ -72,9 +72,9 @@ internal sealed class ProcessScanPlugin : ILubanPlugin, ISettingsContributor, IT
         x += 12;
         // Assign treats 0, 1 and 2 as the Chinese, Chinese-IME English and English-IME lists, and
         // -1 as remove only.
-        AddButton(toolbar, "加入中文", ref x, 32, (_, _) => Assign(0));
-        AddButton(toolbar, "加入英文（中文输入法）", ref x, 32, (_, _) => Assign(1));
-        AddButton(toolbar, "加入英文输入法", ref x, 32, (_, _) => Assign(2));
+        AddButton(toolbar, "加入中文", ref x, 32, (_, _) => Assign(AppConfig.ModeChinese));
+        AddButton(toolbar, "加入英文（中文输入法）", ref x, 32, (_, _) => Assign(AppConfig.ModeChineseEnglish));
+        AddButton(toolbar, "加入英文输入法", ref x, 32, (_, _) => Assign(AppConfig.ModeEnglish));
         AddButton(toolbar, "加入切换屏蔽", ref x, 32, (_, _) => AssignShield());
         AddButton(toolbar, "移出所有列表", ref x, 32, (_, _) => Assign(-1));
 
@@ -224,9 +224,9 @@ internal sealed class ProcessScanPlugin : ILubanPlugin, ISettingsContributor, IT
             // Removing the rule first leaves the chosen list as its only owner. For -1 nothing is
             // added back, so the rule ends up in no list at all, the shield list included.
             RemoveEverywhere(rule);
-            if (mode == 0) AddUnique(_config.ChineseWindows, rule);
-            else if (mode == 1) AddUnique(_config.ChineseEnglishWindows, rule);
-            else if (mode == 2) AddUnique(_config.EnglishWindows, rule);
+            if (mode == AppConfig.ModeChinese) AddUnique(_config.ChineseWindows, rule);
+            else if (mode == AppConfig.ModeChineseEnglish) AddUnique(_config.ChineseEnglishWindows, rule);
+            else if (mode == AppConfig.ModeEnglish) AddUnique(_config.EnglishWindows, rule);
         }
         SetStatus(mode < 0
             ? $"已从所有列表移出 {rules.Count} 项，记得点「保存」。"

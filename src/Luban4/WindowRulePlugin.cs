@@ -36,9 +36,9 @@ internal sealed class WindowRulePlugin : ILubanPlugin, IModeRuleProvider
     [VirtualizeCode]
     private static int Resolve(WindowSnapshot window, AppConfig config)
     {
-        if (RuleMatcher.MatchesAny(config.ChineseWindows, window)) return 0;
-        if (RuleMatcher.MatchesAny(config.ChineseEnglishWindows, window)) return 1;
-        if (RuleMatcher.MatchesAny(config.EnglishWindows, window)) return 2;
+        if (RuleMatcher.MatchesAny(config.ChineseWindows, window)) return AppConfig.ModeChinese;
+        if (RuleMatcher.MatchesAny(config.ChineseEnglishWindows, window)) return AppConfig.ModeChineseEnglish;
+        if (RuleMatcher.MatchesAny(config.EnglishWindows, window)) return AppConfig.ModeEnglish;
 
         foreach (var group in config.Groups)
         {
