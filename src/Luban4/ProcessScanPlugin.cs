@@ -146,7 +146,7 @@ internal sealed class ProcessScanPlugin : ILubanPlugin, ISettingsContributor, IT
         {
             // Ownership is worked out against the config as it is at scan time.
             row.Owner = OwnerOf(row.Rule);
-            int index = _grid.Rows.Add(false, row.Display, row.Kind, Trim(row.Title, 80), row.Owner, row.Rule);
+            int index = _grid.Rows.Add(false, row.Display, row.Kind, Truncate(row.Title, 80), row.Owner, row.Rule);
             // PickedRules and RefreshOwners read the full rule from Tag, not from the displayed
             // cells.
             _grid.Rows[index].Tag = row.Rule;
@@ -157,7 +157,7 @@ internal sealed class ProcessScanPlugin : ILubanPlugin, ISettingsContributor, IT
     /// <summary>
     /// A 100-character title shows as its first 80 characters followed by "…".
     /// </summary>
-    private static string Trim(string text, int max) => text.Length <= max ? text : text[..max] + "…";
+    private static string Truncate(string text, int max) => text.Length <= max ? text : text[..max] + "…";
 
     /// <summary>
     /// Returns the label of the first list that holds an equivalent rule, checking Chinese,

@@ -45,7 +45,7 @@ public static class RuleMatcher
             // check as the literal text exe:.
             if (PrefixValue(r, "exe:") is { } exe) { if (Wildcard(exe, w.Process)) return true; continue; }
             if (PrefixValue(r, "class:") is { } cls) { if (Wildcard(cls, w.ClassName)) return true; continue; }
-            if (PrefixValue(r, "title:") is { } tt) { if (ContainsWildcard(tt, w.Title)) return true; continue; }
+            if (PrefixValue(r, "title:") is { } title) { if (ContainsWildcard(title, w.Title)) return true; continue; }
             if (PrefixValue(r, "uwp:") is { } uwp) { if (ContainsWildcard(uwp, w.Title)) return true; continue; }
 
             if (ContainsWildcard(r, w.Title)) return true;
